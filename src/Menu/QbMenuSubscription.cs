@@ -31,7 +31,7 @@ namespace Simple.Workflow.Menu
         public const string ManualTag = "manual093844";
         public const string ActivateLicenseTag = "activatetransfer83984";
 
-        public static MenuSubscriptionResult Add(WorkflowJobList procedures)
+        public static MenuSubscriptionResult Add(WorkflowJobList procedures = null)
         {
             // With no list given, the currently resolved list is loaded from disk.
             procedures = procedures ?? WorkflowJobList.Load();

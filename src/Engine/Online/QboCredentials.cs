@@ -109,7 +109,7 @@ namespace Simple.Workflow.Engine.Online
             }
             catch (Exception exc)
             {
-                Diag.Warn("Could not widen permissions on " + folder + ": " + exc.Message);
+                Diagnostics.Warn("Could not widen permissions on " + folder + ": " + exc.Message);
             }
         }
 
