@@ -53,7 +53,12 @@ namespace Simple.ControlLibrary.OAuth
                 listener.Start();
                 using (cancellationToken.Register(listener.Stop))
                 {
-                    Process.Start(new ProcessStartInfo(signInUrl) { UseShellExecute = true });
+                    // Windows hands an address to the browser through the shell; elsewhere the
+                    // desktop's opener does, as Mono's shell execute does not.
+                    var browser = Environment.OSVersion.Platform == PlatformID.Unix
+                        ? new ProcessStartInfo("xdg-open", "\"" + signInUrl + "\"") { UseShellExecute = false }
+                        : new ProcessStartInfo(signInUrl) { UseShellExecute = true };
+                    Process.Start(browser)?.Dispose();
 
                     HttpListenerContext context;
                     try { context = await listener.GetContextAsync().ConfigureAwait(false); }

@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Simple.ControlLibrary.OAuth;
+using Simple.FileFunctions;
 
 namespace Simple.Workflow.Engine.Online
 {
@@ -27,9 +28,19 @@ namespace Simple.Workflow.Engine.Online
     /// </summary>
     public sealed class QboClient : IDisposable
     {
-        internal const string TokenEndpoint = "https://oauth.platform.intuit.com/oauth2/v1/tokens/bearer";
-        internal const string ProductionBaseUrl = "https://quickbooks.api.intuit.com";
-        internal const string SandboxBaseUrl = "https://sandbox-quickbooks.api.intuit.com";
+        internal static string TokenEndpoint => OnServer("https://oauth.platform.intuit.com/oauth2/v1/tokens/bearer");
+        internal static string ProductionBaseUrl => OnServer("https://quickbooks.api.intuit.com");
+        internal static string SandboxBaseUrl => OnServer("https://sandbox-quickbooks.api.intuit.com");
+
+        /// <summary>
+        /// An Intuit address, moved to the same path on the server the IntuitServer setting
+        /// names when one is set, such as a replacement of Intuit's servers for trying jobs out.
+        /// </summary>
+        internal static string OnServer(string intuitAddress)
+        {
+            string server = Reg32.GetVBSetting("IntuitServer", "QuickBooksOnline", string.Empty);
+            return string.IsNullOrWhiteSpace(server) ? intuitAddress : server.TrimEnd('/') + new Uri(intuitAddress).AbsolutePath.TrimEnd('/');
+        }
         /// <summary>
         /// Sent as the minorversion query parameter on every Accounting API request, which fixes
         /// the shape of the responses.

@@ -13,7 +13,7 @@ namespace Simple.Workflow.Engine.Online
     /// </summary>
     public static class QboSignIn
     {
-        internal const string AuthorizationEndpoint = "https://appcenter.intuit.com/connect/oauth2";
+        internal static string AuthorizationEndpoint => QboClient.OnServer("https://appcenter.intuit.com/connect/oauth2");
         internal const string Scopes = "com.intuit.quickbooks.accounting openid";
 
         /// <summary>
