@@ -66,6 +66,15 @@ namespace Simple.Workflow.Engine.Steps
                 {
                     source.MarkProcessed(row, succeeded: true);
                 }
+
+                // The cursor moves past the rows written and is saved, so the next run resumes
+                // after them.
+                if (settings.ProcessType == RecordProcessType.TrackProgressByValue && processedRows.Count > 0
+                    && processedRows[processedRows.Count - 1].TryGetValue(settings.ProgressField, out var progress))
+                {
+                    settings.CurrentProgress = progress;
+                    context.SaveProcedure();
+                }
             }
             else
             {
