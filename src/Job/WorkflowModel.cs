@@ -628,10 +628,10 @@ namespace Simple.Workflow.Job
 
         public bool ShouldSerializeLogLevelXml() { return !string.IsNullOrEmpty(LogLevelXml); }
         /// <summary>
-        /// VerboseLogging is never written, so saving turns a legacy flag into LogLevel or drops
-        /// it.
+        /// VerboseLogging is written back only while no LogLevel replaces it, so a legacy flag
+        /// survives a save until a level is set.
         /// </summary>
-        public bool ShouldSerializeVerboseLoggingXml() { return false; }
+        public bool ShouldSerializeVerboseLoggingXml() { return string.IsNullOrEmpty(LogLevelXml) && !string.IsNullOrEmpty(VerboseLoggingXml); }
 
         /// <summary>
         /// Start the JalnoNix window minimized. An empty element reads as true.

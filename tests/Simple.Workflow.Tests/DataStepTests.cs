@@ -17,7 +17,6 @@ namespace Simple.Workflow.Tests
 
         public void Dispose() => _box.Dispose();
 
-        private static string Mapping(string xpath, string field) => "<Mapping><XPath>" + xpath + "</XPath><Field>" + field + "</Field></Mapping>";
 
         private static string Source(string connection, string table, string extra = "") =>
             "<ConnectionString>" + connection + "</ConnectionString><SelectString>" + table + "</SelectString>" + extra;
@@ -140,7 +139,7 @@ namespace Simple.Workflow.Tests
             string older = _box.Write("in/old.idx", "r,Old,1\n");
             File.SetLastWriteTime(older, DateTime.Now.AddHours(-1));
             _box.Write("in/new.idx", "r,New,2\nr,Newer,3\n");
-            string mappings = Mapping("Name", "%1%") + Mapping("Qty", "%2%");
+            string mappings = Sandbox.Mapping("Name", "%1%") + Sandbox.Mapping("Qty", "%2%");
             string job = _box.WriteJob("Files", null,
                 ("Source", 3, "<IndexFile>" + older + "</IndexFile><UseFolder>False</UseFolder>"),
                 ("Write", 7, Write(target, "Copy", mappings)),
@@ -169,11 +168,11 @@ namespace Simple.Workflow.Tests
                 ("Documents", 10, "<TableName>Documents</TableName>"),
                 ("Lines", 10, "<TableName>LineItems</TableName>"),
                 ("Write", 7, "<DataSource>Documents</DataSource><ConnectionString>" + target + "</ConnectionString><DestTable>Docs</DestTable>"
-                    + Mapping("Vendor", "%VENDOR_NAME%") + Mapping("Number", "%INVOICE_RECEIPT_ID%")),
+                    + Sandbox.Mapping("Vendor", "%VENDOR_NAME%") + Sandbox.Mapping("Number", "%INVOICE_RECEIPT_ID%")),
                 ("Bill", 6, "<DataSource>Documents</DataSource><RequestType>Bill</RequestType><UseLineItemDatabase>True</UseLineItemDatabase>"
                     + "<LineItemDataSource>Lines</LineItemDataSource><MainMatchField>JalnoNixDocumentKey</MainMatchField><LineItemMatchField>JalnoNixDocumentKey</LineItemMatchField>"
-                    + Mapping("/BillAddRq/BillAdd/VendorRef/FullName", "%VENDOR_NAME%") + Mapping("/BillAddRq/BillAdd/ItemLineAdd", "Use This Tag For Line Items")
-                    + Mapping("/BillAddRq/BillAdd/ItemLineAdd/Desc", "%LineItem-Description%") + Mapping("/BillAddRq/BillAdd/ItemLineAdd/Amount", "%LineItem-Price%")));
+                    + Sandbox.Mapping("/BillAddRq/BillAdd/VendorRef/FullName", "%VENDOR_NAME%") + Sandbox.Mapping("/BillAddRq/BillAdd/ItemLineAdd", "Use This Tag For Line Items")
+                    + Sandbox.Mapping("/BillAddRq/BillAdd/ItemLineAdd/Desc", "%LineItem-Description%") + Sandbox.Mapping("/BillAddRq/BillAdd/ItemLineAdd/Amount", "%LineItem-Price%")));
             QuickBooksInstall.Register(_box.PathOf("company.xml"), "Books");
             Sandbox.SetQuickBooksFeature(true);
             WorkflowRuntime.Initialize(new WorkflowHostOptions { Interactive = false, VerifyLicense = () => true });
@@ -203,7 +202,7 @@ namespace Simple.Workflow.Tests
                 "INSERT INTO Items VALUES ('Bolt', 3, 0), (NULL, NULL, 0)");
             string target = Target();
             string job = _box.WriteJob("Partial", null, ("Source", 4, Source(source, "Items")),
-                ("Write", 7, Write(target, "Copy", Mapping("Name", "%Name%") + Mapping("Qty", "%Qty%")
+                ("Write", 7, Write(target, "Copy", Sandbox.Mapping("Name", "%Name%") + Sandbox.Mapping("Qty", "%Qty%")
                     + "<ProcessType>1</ProcessType><ProgressField>Done</ProgressField><ProgressFieldType>3</ProgressFieldType><UnprocessedValue>0</UnprocessedValue><ProcessedValue>1</ProcessedValue>")));
 
             JobRunResult result = JobRunner.Run(job);

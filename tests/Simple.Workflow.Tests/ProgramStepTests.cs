@@ -109,8 +109,7 @@ namespace Simple.Workflow.Tests
         [Fact]
         public void RunAnyProgramResolvesTokensAndWaitsWhenAsked()
         {
-            string script = _box.Write("echo.sh", "#!/bin/sh\nsleep 1\necho \"$@\" > \"$(dirname \"$0\")/out.txt\"\n");
-            System.Diagnostics.Process.Start("chmod", "+x \"" + script + "\"").WaitForExit();
+            _box.WriteScript("echo.sh", "sleep 1\necho \"$@\" > \"$(dirname \"$0\")/out.txt\"\n");
             string file = _box.WriteJob("Program", null,
                 ("Echo", 2, "<ExePath>%CONFIGFILEFOLDER%/echo.sh</ExePath><AdditionalArguments>a %Who%</AdditionalArguments><WaitOnReturn>True</WaitOnReturn>"));
 

@@ -37,7 +37,6 @@ namespace Simple.Workflow.Tests
             return document;
         }
 
-        private static string Mapping(string xpath, string field) => "<Mapping><XPath>" + xpath + "</XPath><Field>" + field + "</Field></Mapping>";
 
         [Fact]
         public void AddsOneCustomerPerRowAndLogsARejectedRowWithoutCountingIt()
@@ -46,7 +45,7 @@ namespace Simple.Workflow.Tests
             string job = _box.WriteJob("Customers", "Desktop",
                 ("Rows", 3, "<IndexFile>" + rows + "</IndexFile><UseFolder>False</UseFolder>"),
                 ("Add", 6, "<DataSource>Rows</DataSource><RequestType>Customer</RequestType>"
-                    + Mapping("/CustomerAddRq/CustomerAdd/Name", "%1%") + Mapping("/CustomerAddRq/CustomerAdd/CompanyName", "%2%")));
+                    + Sandbox.Mapping("/CustomerAddRq/CustomerAdd/Name", "%1%") + Sandbox.Mapping("/CustomerAddRq/CustomerAdd/CompanyName", "%2%")));
 
             JobRunResult result = JobRunner.Run(job);
 
@@ -71,10 +70,10 @@ namespace Simple.Workflow.Tests
                 ("Lines", 4, "<ConnectionString>" + lines + "</ConnectionString><SelectString>Lines</SelectString>"),
                 ("Add", 6, "<DataSource>Headers</DataSource><RequestType>Invoice</RequestType><UseLineItemDatabase>True</UseLineItemDatabase>"
                     + "<LineItemDataSource>Lines</LineItemDataSource><MainMatchField>1</MainMatchField><LineItemMatchField>InvoiceNo</LineItemMatchField>"
-                    + Mapping("/InvoiceAddRq/InvoiceAdd/CustomerRef/FullName", "%2%") + Mapping("/InvoiceAddRq/InvoiceAdd/RefNumber", "%1%")
-                    + Mapping("/InvoiceAddRq/InvoiceAdd/InvoiceLineAdd", "Use This Tag For Line Items")
-                    + Mapping("/InvoiceAddRq/InvoiceAdd/InvoiceLineAdd/ItemRef/FullName", "%LineItem-Item%")
-                    + Mapping("/InvoiceAddRq/InvoiceAdd/InvoiceLineAdd/Amount", "%LineItem-Amount%")));
+                    + Sandbox.Mapping("/InvoiceAddRq/InvoiceAdd/CustomerRef/FullName", "%2%") + Sandbox.Mapping("/InvoiceAddRq/InvoiceAdd/RefNumber", "%1%")
+                    + Sandbox.Mapping("/InvoiceAddRq/InvoiceAdd/InvoiceLineAdd", "Use This Tag For Line Items")
+                    + Sandbox.Mapping("/InvoiceAddRq/InvoiceAdd/InvoiceLineAdd/ItemRef/FullName", "%LineItem-Item%")
+                    + Sandbox.Mapping("/InvoiceAddRq/InvoiceAdd/InvoiceLineAdd/Amount", "%LineItem-Amount%")));
 
             JobRunResult result = JobRunner.Run(job);
 
@@ -90,12 +89,12 @@ namespace Simple.Workflow.Tests
         {
             JobRunner.Run(_box.WriteJob("Seed", "Desktop",
                 ("Rows", 3, "<IndexFile>" + _box.Write("c.idx", "r,Carol\nr,Dan\n") + "</IndexFile><UseFolder>False</UseFolder>"),
-                ("Add", 6, "<DataSource>Rows</DataSource><RequestType>Customer</RequestType>" + Mapping("/CustomerAddRq/CustomerAdd/Name", "%1%"))));
+                ("Add", 6, "<DataSource>Rows</DataSource><RequestType>Customer</RequestType>" + Sandbox.Mapping("/CustomerAddRq/CustomerAdd/Name", "%1%"))));
             string names = _box.Database("names.db", "CREATE TABLE Names (Name TEXT, Id TEXT)");
             string job = _box.WriteJob("Copy", "Desktop",
                 ("Customers", 5, "<RequestType>Customer</RequestType>"),
                 ("Write", 7, "<DataSource>Customers</DataSource><ConnectionString>" + names + "</ConnectionString><DestTable>Names</DestTable>"
-                    + Mapping("Name", "%Name%") + Mapping("Id", "%ListID%")));
+                    + Sandbox.Mapping("Name", "%Name%") + Sandbox.Mapping("Id", "%ListID%")));
 
             JobRunResult result = JobRunner.Run(job);
 

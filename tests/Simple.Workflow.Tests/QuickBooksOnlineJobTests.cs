@@ -24,8 +24,7 @@ namespace Simple.Workflow.Tests
             Reg32.SetVBSetting("IntuitServer", "QuickBooksOnline", _server.BaseUrl);
             Sandbox.SetQuickBooksFeature(true);
             // The browser stand-in follows the sign-in page to the redirect, as a person signing in would.
-            File.WriteAllText(_box.PathOf("xdg-open"), "#!/bin/sh\nexec curl -s -L -o /dev/null \"$1\"\n");
-            System.Diagnostics.Process.Start("chmod", "+x \"" + _box.PathOf("xdg-open") + "\"").WaitForExit();
+            _box.WriteScript("xdg-open", "exec curl -s -L -o /dev/null \"$1\"\n");
             Environment.SetEnvironmentVariable("PATH", _box.Folder + Path.PathSeparator + _savedPath);
         }
 
@@ -52,7 +51,6 @@ namespace Simple.Workflow.Tests
                 return (JArray)client.QueryAsync("select * from " + entity).GetAwaiter().GetResult()["QueryResponse"][entity] ?? new JArray();
         }
 
-        private static string Mapping(string xpath, string field) => "<Mapping><XPath>" + xpath + "</XPath><Field>" + field + "</Field></Mapping>";
 
         [Fact]
         public void SignInStoresTheRealmAndAProtectedTokenAndDisconnectKeepsTheApp()
@@ -85,9 +83,9 @@ namespace Simple.Workflow.Tests
                 ("Lines", 4, "<ConnectionString>" + lines + "</ConnectionString><SelectString>Lines</SelectString>"),
                 ("Add", 6, "<DataSource>Bills</DataSource><RequestType>Bill</RequestType><UseLineItemDatabase>True</UseLineItemDatabase>"
                     + "<LineItemDataSource>Lines</LineItemDataSource><MainMatchField>1</MainMatchField><LineItemMatchField>Bill</LineItemMatchField>"
-                    + Mapping("DocNumber", "%1%") + Mapping("VendorRef/value", "%2%") + Mapping("Line[]/Amount", "%LineItem-Amount%")
-                    + Mapping("Line[]/DetailType", "AccountBasedExpenseLineDetail")
-                    + Mapping("Line[]/AccountBasedExpenseLineDetail/AccountRef/value", "%LineItem-Account%")));
+                    + Sandbox.Mapping("DocNumber", "%1%") + Sandbox.Mapping("VendorRef/value", "%2%") + Sandbox.Mapping("Line[]/Amount", "%LineItem-Amount%")
+                    + Sandbox.Mapping("Line[]/DetailType", "AccountBasedExpenseLineDetail")
+                    + Sandbox.Mapping("Line[]/AccountBasedExpenseLineDetail/AccountRef/value", "%LineItem-Account%")));
 
             JobRunResult result = JobRunner.Run(job);
 
@@ -111,7 +109,7 @@ namespace Simple.Workflow.Tests
             string job = _box.WriteJob("Copy", "Online",
                 ("Vendors", 5, "<RequestType>Vendor</RequestType>"),
                 ("Write", 7, "<DataSource>Vendors</DataSource><ConnectionString>" + target + "</ConnectionString><DestTable>Vendors</DestTable>"
-                    + Mapping("Name", "%DisplayName%") + Mapping("City", "%City%")));
+                    + Sandbox.Mapping("Name", "%DisplayName%") + Sandbox.Mapping("City", "%City%")));
 
             JobRunResult result = JobRunner.Run(job);
 
@@ -132,9 +130,8 @@ namespace Simple.Workflow.Tests
             string before = Connect().RefreshToken;
             _server.AccessTokenLifetime = TimeSpan.FromSeconds(2);
             string rows = _box.Write("people.idx", "r,Erin\n");
-            string wait = _box.Write("wait.sh", "#!/bin/sh\nsleep 3\n");
-            System.Diagnostics.Process.Start("chmod", "+x \"" + wait + "\"").WaitForExit();
-            string add = "<DataSource>Rows</DataSource><RequestType>Customer</RequestType>" + Mapping("DisplayName", "%1%");
+            string wait = _box.WriteScript("wait.sh", "sleep 3\n");
+            string add = "<DataSource>Rows</DataSource><RequestType>Customer</RequestType>" + Sandbox.Mapping("DisplayName", "%1%");
             string job = _box.WriteJob("Slow", "Online",
                 ("Rows", 3, "<IndexFile>" + rows + "</IndexFile><UseFolder>False</UseFolder>"),
                 ("First", 6, add),

@@ -9,7 +9,7 @@ namespace Simple.Workflow.Tests
     /// <summary>A temporary folder for one test, with helpers for the files, databases and installs a job needs.</summary>
     internal sealed class Sandbox : IDisposable
     {
-        private const string FeatureKey = @"Software\Simple Software\JalnoNix\Features";
+        private const string MachineKey = @"Software\Simple Software\JalnoNix\";
 
         public Sandbox()
         {
@@ -25,6 +25,14 @@ namespace Simple.Workflow.Tests
         {
             File.WriteAllText(PathOf(name), text);
             return PathOf(name);
+        }
+
+        /// <summary>A shell script that can be run.</summary>
+        public string WriteScript(string name, string text)
+        {
+            string path = Write(name, "#!/bin/sh\n" + text);
+            System.Diagnostics.Process.Start("chmod", "+x \"" + path + "\"").WaitForExit();
+            return path;
         }
 
         /// <summary>A job file of the given steps, each as (name, kind number, TypeData inner XML).</summary>
@@ -53,11 +61,19 @@ namespace Simple.Workflow.Tests
         }
 
         /// <summary>Records the QuickBooks Integration feature as the installer does, or takes it away.</summary>
-        public static void SetQuickBooksFeature(bool installed)
+        public static void SetQuickBooksFeature(bool installed) => SetMachineSetting("Features", "QuickBooksIntegration", installed ? "1" : null);
+
+        /// <summary>Records a JalnoNix machine setting as an installer does; null removes it.</summary>
+        public static void SetMachineSetting(string section, string name, string value)
         {
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(FeatureKey))
-                key.SetValue("QuickBooksIntegration", installed ? "1" : "0");
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(MachineKey + section))
+            {
+                if (value == null) key.DeleteValue(name, false);
+                else key.SetValue(name, value);
+            }
         }
+
+        public static string Mapping(string xpath, string field) => "<Mapping><XPath>" + xpath + "</XPath><Field>" + field + "</Field></Mapping>";
 
         public void Dispose()
         {
