@@ -55,7 +55,8 @@ namespace Simple.Workflow.Tests
         [Fact]
         public void SignInStoresTheRealmAndAProtectedTokenAndDisconnectKeepsTheApp()
         {
-            Assert.Throws<InvalidOperationException>(() => QboSignIn.ConnectAsync(new QboCredentials()).GetAwaiter().GetResult());
+            var refused = Assert.Throws<InvalidOperationException>(() => QboSignIn.ConnectAsync(new QboCredentials()).GetAwaiter().GetResult());
+            Assert.Equal("Enter the Client ID and Client Secret from your Intuit app before connecting.", refused.Message);
 
             QboCredentials connected = Connect();
 
@@ -99,12 +100,12 @@ namespace Simple.Workflow.Tests
         }
 
         [Fact]
-        public void QueryStepRowsAreTheCompanysRecords()
+        public async Task QueryStepRowsAreTheCompanysRecords()
         {
             Connect();
             using (var client = new QboClient(QboCredentials.Load()))
                 foreach (string name in new[] { "Paper Co", "Ink Ltd" })
-                    client.CreateAsync("Vendor", new JObject { ["DisplayName"] = name, ["BillAddr"] = new JObject { ["City"] = "Leeds" } }).GetAwaiter().GetResult();
+                    await client.CreateAsync("Vendor", new JObject { ["DisplayName"] = name, ["BillAddr"] = new JObject { ["City"] = "Leeds" } });
             string target = _box.Database("vendors.db", "CREATE TABLE Vendors (Name TEXT, City TEXT)");
             string job = _box.WriteJob("Copy", "Online",
                 ("Vendors", 5, "<RequestType>Vendor</RequestType>"),
@@ -125,7 +126,7 @@ namespace Simple.Workflow.Tests
         }
 
         [Fact]
-        public void AnAccessTokenThatExpiresMidRunIsRenewedAndTheRotatedTokenSaved()
+        public async Task AnAccessTokenThatExpiresMidRunIsRenewedAndTheRotatedTokenSaved()
         {
             string before = Connect().RefreshToken;
             _server.AccessTokenLifetime = TimeSpan.FromSeconds(2);
@@ -146,8 +147,8 @@ namespace Simple.Workflow.Tests
             Assert.NotEqual(before, saved);
             // The token saved is the live one: the spent ones are refused, it is not.
             var spent = new GenericRefreshTokenProvider(_server.BaseUrl + "/oauth2/v1/tokens/bearer", "app-id", "app-secret", before);
-            Assert.ThrowsAny<InvalidOperationException>(() => spent.GetAccessTokenAsync().GetAwaiter().GetResult());
-            Assert.NotNull(new GenericRefreshTokenProvider(_server.BaseUrl + "/oauth2/v1/tokens/bearer", "app-id", "app-secret", saved).GetAccessTokenAsync().GetAwaiter().GetResult());
+            await Assert.ThrowsAsync<InvalidOperationException>(() => spent.GetAccessTokenAsync());
+            Assert.NotNull(await new GenericRefreshTokenProvider(_server.BaseUrl + "/oauth2/v1/tokens/bearer", "app-id", "app-secret", saved).GetAccessTokenAsync());
         }
     }
 }
