@@ -82,8 +82,9 @@ namespace Simple.FileFunctions
             KeyValuePair<string, string> best = default(KeyValuePair<string, string>);
             foreach (KeyValuePair<string, string> keyword in Keywords(jobFilePath))
             {
-                if (string.IsNullOrEmpty(keyword.Value)) continue;
-                string folder = keyword.Value.TrimEnd(Path.DirectorySeparatorChar);
+                string folder = (keyword.Value ?? string.Empty).TrimEnd(Path.DirectorySeparatorChar);
+                // An unknown folder, or the root, stands for no folder of its own.
+                if (folder.Length == 0) continue;
                 bool inside = path.Equals(folder, StringComparison.OrdinalIgnoreCase)
                     || path.StartsWith(folder + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
                 if (inside && (best.Value == null || folder.Length > best.Value.Length))

@@ -124,7 +124,12 @@ namespace Simple.Workflow.UI
                 SaveHandler = () =>
                 {
                     entry.Job = procedure;
-                    if( !_list.Procedures.Contains( entry ) ) _list.Procedures.Add( entry );
+                    if( !_list.Procedures.Contains( entry ) )
+                    {
+                        // A new job is listed under the name it was saved with.
+                        if( !string.IsNullOrWhiteSpace( procedure.ProcedureName ) ) entry.Name = procedure.ProcedureName;
+                        _list.Procedures.Add( entry );
+                    }
                     SaveList();
                 }
             };
