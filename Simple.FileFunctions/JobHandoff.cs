@@ -35,7 +35,7 @@ namespace Simple.FileFunctions
         }
 
         /// <summary>The folder the markers, jobs and results are exchanged in.</summary>
-        public static string Folder => Path.Combine(Path.GetTempPath(), "JalnoNix Handoff");
+        private static string Folder => Path.Combine(Path.GetTempPath(), "JalnoNix Handoff");
 
         /// <summary>
         /// Hands the job to a free copy of <paramref name="exeName"/> that is already open, or

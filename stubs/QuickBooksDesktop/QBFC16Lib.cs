@@ -210,8 +210,6 @@ namespace QBFC16Lib
     {
         private readonly List<IResponse> _responses = new List<IResponse>();
 
-        public int Count => _responses.Count;
-
         internal void Add(IResponse response) => _responses.Add(response);
 
         public IResponse GetAt(int index) => _responses[index];
