@@ -27,6 +27,9 @@ namespace Simple.ControlLibrary.OAuth
     /// </summary>
     public static class LoopbackAuthorizationCodeFlow
     {
+        // How long the browser is given to come back before the sign-in is given up.
+        private static readonly TimeSpan RedirectTimeout = TimeSpan.FromMinutes(5);
+
         /// <param name="extraParameters">More query parameters for the sign-in page, or null.</param>
         public static async Task<AuthorizationResult> RunAsync(string authorizationEndpoint, string tokenEndpoint,
             string clientId, string clientSecret, string redirectUri, string scopes,
@@ -51,8 +54,11 @@ namespace Simple.ControlLibrary.OAuth
             {
                 listener.Prefixes.Add(redirectUri.EndsWith("/") ? redirectUri : redirectUri + "/");
                 listener.Start();
-                using (cancellationToken.Register(listener.Stop))
+                // A sign-in abandoned in the browser would otherwise keep the port for good.
+                using (var waiting = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
+                using (waiting.Token.Register(listener.Stop))
                 {
+                    waiting.CancelAfter(RedirectTimeout);
                     // Windows hands an address to the browser through the shell; elsewhere the
                     // desktop's opener does, as Mono's shell execute does not.
                     var browser = Environment.OSVersion.Platform == PlatformID.Unix
@@ -62,7 +68,12 @@ namespace Simple.ControlLibrary.OAuth
 
                     HttpListenerContext context;
                     try { context = await listener.GetContextAsync().ConfigureAwait(false); }
-                    catch (Exception) when (cancellationToken.IsCancellationRequested) { throw new OperationCanceledException(cancellationToken); }
+                    catch (Exception) when (waiting.IsCancellationRequested)
+                    {
+                        cancellationToken.ThrowIfCancellationRequested();
+                        throw new TimeoutException("The sign-in was not finished in the browser within "
+                            + RedirectTimeout.TotalMinutes + " minutes. Sign in again.");
+                    }
 
                     var parameters = context.Request.QueryString;
                     foreach (string key in parameters.AllKeys.Where(k => k != null)) result.RedirectParameters[key] = parameters[key];

@@ -167,6 +167,7 @@ namespace Simple.Workflow.UI
                 };
                 _list.Procedures.Add( entry );
                 ShowEntries( entry );
+                SaveList_Click( sender, e );
             }
             catch( Exception ex )
             {
@@ -182,6 +183,7 @@ namespace Simple.Workflow.UI
 
             _list.Procedures.Remove( entry );
             ShowEntries( _list.Procedures.FirstOrDefault() );
+            SaveList_Click( sender, e );
         }
 
         private void SaveList_Click( object sender, RoutedEventArgs e )

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Input;
 using Microsoft.Win32;
 using Simple.FileFunctions;
 using Simple.Workflow.Menu;
@@ -91,6 +92,7 @@ namespace Simple.Workflow.UI
 
         private void Save_Click( object sender, RoutedEventArgs e )
         {
+            CommitFocusedText();
             string problem = Validate();
             if( problem != null )
             {
@@ -114,6 +116,7 @@ namespace Simple.Workflow.UI
 
         private void Export_Click( object sender, RoutedEventArgs e )
         {
+            CommitFocusedText();
             string problem = Validate();
             if( problem != null )
             {
@@ -144,6 +147,20 @@ namespace Simple.Workflow.UI
             {
                 UserPrompt.Error( "Could not export the workflow job", ex, this );
             }
+        }
+
+        /// <summary>
+        /// Enter clicks Save, the default button, while a text box still has focus and before
+        /// its binding has written what was typed; this writes it first. An editable combo
+        /// box's text box is bound through the combo box.
+        /// </summary>
+        private static void CommitFocusedText()
+        {
+            var box = Keyboard.FocusedElement as TextBox;
+            if( box == null ) return;
+            var combo = box.TemplatedParent as ComboBox;
+            var binding = combo != null ? combo.GetBindingExpression( ComboBox.TextProperty ) : box.GetBindingExpression( TextBox.TextProperty );
+            binding?.UpdateSource();
         }
 
         private string SuggestedFileName

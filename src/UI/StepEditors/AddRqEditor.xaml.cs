@@ -22,6 +22,14 @@ namespace Simple.Workflow.UI.StepEditors
         {
             InitializeComponent();
             Loaded += OnLoaded;
+            // WPF keeps this editor when another step of the same kind is selected and only
+            // changes its DataContext, so the set-up is redone for the newly selected step.
+            DataContextChanged += (s, e) => { if (IsLoaded) OnLoaded(s, null); };
+            // Subscribed once, as the set-up may run again; while it runs, _loading keeps the
+            // stored type from being written straight back.
+            AllRowsRadio.Checked += ProcessType_Changed;
+            ChangeValueRadio.Checked += ProcessType_Changed;
+            ProgressRadio.Checked += ProcessType_Changed;
         }
 
         AddRqStepViewModel ViewModel => DataContext as AddRqStepViewModel;
@@ -67,12 +75,9 @@ namespace Simple.Workflow.UI.StepEditors
                 // unchecked.
                 SelectProcessType(vm.Settings.ProcessType);
                 SelectProgressType(vm.Settings.ProgressFieldType);
-
-                // Subscribed only after the stored type is shown, so loading does not write it
-                // straight back.
-                AllRowsRadio.Checked += ProcessType_Changed;
-                ChangeValueRadio.Checked += ProcessType_Changed;
-                ProgressRadio.Checked += ProcessType_Changed;
+                // Set here too, as the handler skips it while loading and an editor kept from
+                // another step would keep that step's state.
+                ProgressFields.IsEnabled = AllRowsRadio.IsChecked != true;
             }
             finally
             {

@@ -41,12 +41,16 @@ namespace Simple.Workflow.UI.StepEditors
                 return;
             }
 
+            // The preview asks the QuickBooks that the edited job connects to.
+            ProcedureViewModel procedure = ProcedureEditorWindow.CurrentProcedure;
+            QuickBooksConnection connection = procedure != null ? procedure.Procedure.Connection : QuickBooksConnection.Desktop;
+
             Mouse.OverrideCursor = Cursors.Wait;
             try
             {
                 // The query runs off the UI thread so the window keeps painting; the settings
                 // object is read there as it stands when the click happens.
-                List<IReadOnlyDictionary<string, string>> rows = await Task.Run(() => ReadRows(settings));
+                List<IReadOnlyDictionary<string, string>> rows = await Task.Run(() => ReadRows(settings, connection));
                 // The wait cursor is cleared before the window opens, or it would stay over the
                 // preview.
                 Mouse.OverrideCursor = null;
@@ -65,12 +69,12 @@ namespace Simple.Workflow.UI.StepEditors
 
         // Runs the query outside of any job, in a context of its own which
         // discards the log.
-        static List<IReadOnlyDictionary<string, string>> ReadRows(DataFromQbSettings settings)
+        static List<IReadOnlyDictionary<string, string>> ReadRows(DataFromQbSettings settings, QuickBooksConnection connection)
         {
             var rows = new List<IReadOnlyDictionary<string, string>>();
             // The empty log target and the throwaway procedure keep a preview from touching any
             // real job's state or log.
-            using (var context = new RunContext(new WorkflowProcedure(), string.Empty, _ => { }))
+            using (var context = new RunContext(new WorkflowProcedure { Connection = connection }, string.Empty, _ => { }))
             {
                 var source = new QbDataRowSource(settings, context);
                 source.InitSource(new DataSourceOptions());

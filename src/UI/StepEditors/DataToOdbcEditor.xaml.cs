@@ -20,6 +20,9 @@ namespace Simple.Workflow.UI.StepEditors
         {
             InitializeComponent();
             Loaded += OnLoaded;
+            // WPF keeps this editor when another step of the same kind is selected and only
+            // changes its DataContext, so the set-up is redone for the newly selected step.
+            DataContextChanged += (s, e) => { if (IsLoaded) OnLoaded(s, null); };
         }
 
         DataToOdbcStepViewModel ViewModel => DataContext as DataToOdbcStepViewModel;

@@ -19,7 +19,7 @@ namespace Simple.Workflow.UI.StepEditors
 
         void Browse_Click(object sender, RoutedEventArgs e)
         {
-            string path = FileBrowse.PickFile(FileBrowse.Resolve(ConfigPathBox.Text), FileBrowse.JalnoNixJobFilter, Window.GetWindow(this));
+            string path = FileBrowse.PickFile(FileBrowse.Resolve(ConfigPathBox.Text), SimpleProduct.AllJobsFilter, Window.GetWindow(this));
             if (path != null)
                 ConfigPathBox.Text = FileBrowse.Store(path);
         }
