@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Simple.FileFunctions;
 using Simple.Workflow.Engine;
 using Simple.Workflow.Menu;
 
@@ -162,6 +163,9 @@ namespace Simple.Workflow.UI.StepEditors
             try { return CurrentFolder.Current ?? string.Empty; }
             catch( Exception ) { return string.Empty; }
         }
+
+        public static string JalnoNixJobFilter =>
+            Reg32.GetOEMName( "JalnoNix" ) + " jobs (*.sic)|*.sic|All files (*.*)|*.*";
 
         public static string ProcedureFilter => WorkflowFileType.FileFilter;
     }
