@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Security;
 using System.Xml;
@@ -408,6 +409,13 @@ namespace Simple.Workflow.Job
     internal static class StepTypeDataFactory
     {
         /// <summary>
+        /// One serializer per settings type: a serializer built with an explicit root is not
+        /// cached by the framework, and each one built loads an assembly that is never freed.
+        /// </summary>
+        private static readonly ConcurrentDictionary<Type, XmlSerializer> Serializers =
+            new ConcurrentDictionary<Type, XmlSerializer>();
+
+        /// <summary>
         /// Deserializes the captured TypeData element into the settings class appropriate for
         /// the given <see cref="StepKind"/>. Returns null for a kind without settings; a missing
         /// element yields a default instance.
@@ -429,7 +437,7 @@ namespace Simple.Workflow.Job
 
             // The explicit root makes the serializer accept the "<TypeData>" element instead of
             // deriving the root name from the type's name ("RunJalnoNixSettings" etc.).
-            var serializer = new XmlSerializer(targetType, new XmlRootAttribute("TypeData"));
+            var serializer = Serializers.GetOrAdd(targetType, type => new XmlSerializer(type, new XmlRootAttribute("TypeData")));
             using (var reader = new XmlNodeReader(element))
             {
                 return serializer.Deserialize(reader);
@@ -448,7 +456,7 @@ namespace Simple.Workflow.Job
             }
 
             Type targetType = typeData.GetType();
-            var serializer = new XmlSerializer(targetType, new XmlRootAttribute("TypeData"));
+            var serializer = Serializers.GetOrAdd(targetType, type => new XmlSerializer(type, new XmlRootAttribute("TypeData")));
             var nsm = new XmlSerializerNamespaces();
             // The empty prefix mapping stops xsi/xsd namespace declarations from being written
             // onto TypeData.

@@ -67,10 +67,9 @@ namespace Simple.Workflow.Menu
                     case '>':
                     case '?':
                     case '|':
+                    case '\\':
                         builder.Append('-');
                         break;
-                    // Backslash is not replaced, so a value can still introduce folder separators
-                    // into a file name.
                     case '\t':
                         builder.Append(' ');
                         break;

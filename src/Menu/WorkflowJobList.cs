@@ -220,6 +220,30 @@ namespace Simple.Workflow.Menu
                 path = DefaultPath;
             }
 
+            // Saved to another folder, the entries that depend on the list's folder are rewritten
+            // as Export does, so they still name the same jobs.
+            string fromFolder = FolderOf(SourcePath);
+            if (!string.IsNullOrEmpty(fromFolder) && !string.Equals(fromFolder, FolderOf(path), StringComparison.OrdinalIgnoreCase))
+            {
+                var moved = new WorkflowJobList { SourcePath = path };
+                foreach (var entry in Procedures)
+                {
+                    if (!entry.IsEmbedded)
+                    {
+                        if (DependsOnListFolder(entry.FileName)) entry.FileName = moved.StorablePath(ResolveEntryPath(entry));
+                        continue;
+                    }
+                    // The rebased step data goes into the job's own steps, so a run or an editor
+                    // holding the job goes on saving into this list.
+                    WorkflowProcedure rebased = RebaseEmbeddedJob(entry.Job, fromFolder);
+                    for (int i = 0; i < rebased.Steps.Count; i++)
+                    {
+                        entry.Job.Steps[i].TypeDataXml = rebased.Steps[i].TypeDataXml;
+                        entry.Job.Steps[i].TypeData = rebased.Steps[i].TypeData;
+                    }
+                }
+            }
+
             // Later Saves and relative-path resolution follow the new location.
             SourcePath = path;
             Write(path);

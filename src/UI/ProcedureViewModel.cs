@@ -201,13 +201,9 @@ namespace Simple.Workflow.UI
         {
             get
             {
-                // AddRq steps are included with the readers, so their names can also be picked by
-                // later steps.
+                // The same kinds a run can open as a data source.
                 return Steps
-                    .Where(s => s.Kind == StepKind.DataFromIdx
-                             || s.Kind == StepKind.DataFromOdbc
-                             || s.Kind == StepKind.DataFromQb
-                             || s.Kind == StepKind.AddRq)
+                    .Where(s => StepKinds.IsDataSource(s.Kind))
                     .Select(s => s.StepName)
                     .ToArray();
             }

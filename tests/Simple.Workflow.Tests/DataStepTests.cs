@@ -93,20 +93,27 @@ namespace Simple.Workflow.Tests
         }
 
         [Fact]
-        public void ACustomSelectFeedsAStepButCannotBeAMergeSource()
+        public void ACustomSelectFeedsAStepAndIsMarkedInItsTableButCannotBeAMergeSource()
         {
-            string source = _box.Database("source.db", "CREATE TABLE Items (Name TEXT, Qty INTEGER)", "INSERT INTO Items VALUES ('Bolt', 3), ('Nut', 5)");
+            string source = _box.Database("source.db", "CREATE TABLE Items (Name TEXT, Qty INTEGER, Done INTEGER)", "INSERT INTO Items VALUES ('Bolt', 3, 0), ('Nut', 5, 0)");
             string target = Target();
             string custom = "<UseCustomSelectStr>True</UseCustomSelectStr>";
             string job = _box.WriteJob("Custom", null,
                 ("Source", 4, Source(source, "SELECT Name, Qty * 2 AS Qty FROM Items WHERE Qty &gt; 4", custom)),
                 ("Write", 7, Write(target, "Copy", CopyMappings)));
+            string marked = _box.WriteJob("Marked", null,
+                ("Source", 4, Source(source, "SELECT Name, Qty, Done FROM \"Items\"", custom)),
+                ("Write", 7, Write(target, "Copy", CopyMappings + "<ProcessType>1</ProcessType><ProgressField>Done</ProgressField>"
+                    + "<ProgressFieldType>3</ProgressFieldType><UnprocessedValue>0</UnprocessedValue><ProcessedValue>1</ProcessedValue>")));
             string merge = _box.WriteJob("Merge", null,
                 ("Source", 4, Source(source, "SELECT * FROM Items", custom)),
                 ("Merge", 8, "<MergeSource>Source</MergeSource><MatchSource>Source</MatchSource>"));
 
             Assert.True(JobRunner.Run(job).Succeeded);
             Assert.Equal(new[] { "Nut/10/from the shop" }, Copied(target));
+            JobRunResult markedRun = JobRunner.Run(marked);
+            Assert.True(markedRun.Succeeded, string.Join("\n", markedRun.Log));
+            Assert.Equal(new[] { "1", "1" }, Sandbox.Query(source, "SELECT Done FROM Items").Select(r => r["Done"]));
             JobRunResult refused = JobRunner.Run(merge);
             Assert.False(refused.Succeeded);
             Assert.Contains("custom selection string", refused.Error.Message);

@@ -72,6 +72,11 @@ namespace Simple.Workflow.Tests
             }
             Assert.NotSame(loaded.Steps[0].TypeData, clone.Steps[0].TypeData);
             Assert.Equal("p", clone.Steps[3].TypeDataAs<DataFromOdbcSettings>().Password);
+
+            // Each settings type's serializer is built once, so another round loads no assembly.
+            int assemblies = AppDomain.CurrentDomain.GetAssemblies().Length;
+            WorkflowProcedureFile.Save(WorkflowProcedureFile.Clone(WorkflowProcedureFile.Load(path)), path);
+            Assert.Equal(assemblies, AppDomain.CurrentDomain.GetAssemblies().Length);
         }
 
         [Fact]

@@ -35,13 +35,17 @@ namespace Simple.Workflow.Tests
 
             File.Copy(WorkflowJobList.DefaultPath, WorkflowJobs.SamplesListPath);
             WorkflowJobList loaded = WorkflowJobList.Load(WorkflowJobs.SamplesListPath);
-            loaded.Procedures.Add(new WorkflowJobEntry { Name = "Mine", Job = new WorkflowProcedure { ProcedureName = "Mine" } });
+            var mine = new WorkflowProcedure { ProcedureName = "Mine", Steps = { new WorkflowStep { StepName = "Run", StepType = StepKind.RunProgram, TypeData = new RunProgramSettings { ExePath = "%CONFIGFILEFOLDER%/run.sh" } } } };
+            loaded.Procedures.Add(new WorkflowJobEntry { Name = "Mine", Job = mine });
             loaded.Save();
 
             Assert.Equal(Path.Combine(_box.PathOf("jobs"), "sqbprocs.xml"), loaded.SourcePath);
             Assert.Single(WorkflowJobList.Load(WorkflowJobs.SamplesListPath).Procedures);
             WorkflowJobList reloaded = WorkflowJobList.Load(WorkflowJobList.DefaultPath);
-            Assert.Equal(new[] { "sample.siw", "Stored in this job list" }, reloaded.Procedures.Select(p => p.Location));
+            // The sample's relative path is rewritten for the folder the list moved to.
+            Assert.Equal(new[] { Path.Combine("Samples", "sample.siw"), "Stored in this job list" }, reloaded.Procedures.Select(p => p.Location));
+            Assert.Equal(Path.Combine(WorkflowJobs.SamplesFolder, "sample.siw"), reloaded.ResolveEntryPath(reloaded.Procedures[0]));
+            Assert.Equal(WorkflowJobs.SamplesFolder + "/run.sh", mine.Steps[0].TypeDataAs<RunProgramSettings>().ExePath);
             Assert.Equal("Mine", reloaded.LoadProcedure(reloaded.FindByName("MINE")).ProcedureName);
         }
 

@@ -81,7 +81,7 @@ namespace Simple.Workflow.Tests
             string bills = _box.Write("bills.idx", "r,B-1,56\nr,B-2,\nr,B-3,57\n");
             string job = _box.WriteJob("Bills", "Online",
                 ("Bills", 3, "<IndexFile>" + bills + "</IndexFile><UseFolder>False</UseFolder>"),
-                ("Lines", 4, "<ConnectionString>" + lines + "</ConnectionString><SelectString>Lines</SelectString>"),
+                ("Lines", 4, "<ConnectionString>" + lines + "</ConnectionString><SelectString>SELECT * FROM Lines</SelectString><UseCustomSelectStr>True</UseCustomSelectStr>"),
                 ("Add", 6, "<DataSource>Bills</DataSource><RequestType>Bill</RequestType><UseLineItemDatabase>True</UseLineItemDatabase>"
                     + "<LineItemDataSource>Lines</LineItemDataSource><MainMatchField>1</MainMatchField><LineItemMatchField>Bill</LineItemMatchField>"
                     + Sandbox.Mapping("DocNumber", "%1%") + Sandbox.Mapping("VendorRef/value", "%2%") + Sandbox.Mapping("Line[]/Amount", "%LineItem-Amount%")
@@ -105,17 +105,19 @@ namespace Simple.Workflow.Tests
             Connect();
             using (var client = new QboClient(QboCredentials.Load()))
                 foreach (string name in new[] { "Paper Co", "Ink Ltd" })
-                    await client.CreateAsync("Vendor", new JObject { ["DisplayName"] = name, ["BillAddr"] = new JObject { ["City"] = "Leeds" } });
-            string target = _box.Database("vendors.db", "CREATE TABLE Vendors (Name TEXT, City TEXT)");
+                    await client.CreateAsync("Vendor", new JObject { ["DisplayName"] = name, ["BillAddr"] = new JObject { ["Id"] = "77", ["City"] = "Leeds" } });
+            string target = _box.Database("vendors.db", "CREATE TABLE Vendors (Name TEXT, City TEXT, Ref TEXT)");
             string job = _box.WriteJob("Copy", "Online",
                 ("Vendors", 5, "<RequestType>Vendor</RequestType>"),
                 ("Write", 7, "<DataSource>Vendors</DataSource><ConnectionString>" + target + "</ConnectionString><DestTable>Vendors</DestTable>"
-                    + Sandbox.Mapping("Name", "%DisplayName%") + Sandbox.Mapping("City", "%City%")));
+                    + Sandbox.Mapping("Name", "%DisplayName%") + Sandbox.Mapping("City", "%City%") + Sandbox.Mapping("Ref", "%Id%")));
 
             JobRunResult result = JobRunner.Run(job);
 
             Assert.True(result.Succeeded, string.Join("\n", result.Log));
             Assert.Equal(new[] { "Paper Co/Leeds", "Ink Ltd/Leeds" }, Sandbox.Query(target, "SELECT * FROM Vendors").Select(r => r["Name"] + "/" + r["City"]));
+            // The record's Id, not its address's, which the response gives first.
+            Assert.Equal(Records("Vendor").Select(v => (string)v["Id"]), Sandbox.Query(target, "SELECT Ref FROM Vendors").Select(r => r["Ref"]));
         }
 
         [Fact]

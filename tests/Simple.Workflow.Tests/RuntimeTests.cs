@@ -98,13 +98,13 @@ namespace Simple.Workflow.Tests
         {
             var context = new QbContextTokens();
             context.Set("Who", "from context");
-            context.Set("Other", "a:b");
+            context.Set("Other", "a:b\\c");
             context.Save(_box.PathOf("context.xml"));
 
             JobRunResult result = JobRunner.Run(EchoJob(), null, _box.PathOf("context.xml"), new Dictionary<string, string> { ["Who"] = "param" });
 
             Assert.True(result.Succeeded, string.Join("\n", result.Log));
-            Assert.Equal("param a-b", File.ReadAllText(_box.PathOf("out.txt")).Trim());
+            Assert.Equal("param a-b-c", File.ReadAllText(_box.PathOf("out.txt")).Trim());
             Assert.Contains("Loaded 2 QuickBooks context token(s).", result.Log);
         }
     }

@@ -53,7 +53,8 @@ namespace Simple.Workflow.Engine.Online
 
         /// <summary>
         /// Every row of <paramref name="recordType"/>, flattened to one level: nested objects
-        /// contribute their own keys, the first value of a key wins, and arrays are skipped.
+        /// contribute their own keys, a record's own value of a key wins over a nested one, and
+        /// arrays are skipped.
         /// </summary>
         public List<IReadOnlyDictionary<string, string>> Query(string recordType)
         {
@@ -76,18 +77,20 @@ namespace Simple.Workflow.Engine.Online
         private static void Flatten(JObject record, Dictionary<string, string> into)
         {
             if (record == null) return;
+            var children = new List<JObject>();
             foreach (var property in record)
             {
                 var child = property.Value as JObject;
                 if (child != null)
                 {
-                    Flatten(child, into);
+                    // Nested objects are flattened after this level's own values, so a record's
+                    // Id wins over an address's Id even when the address comes first.
+                    children.Add(child);
                     continue;
                 }
                 // Arrays are line items; the list has no use for them as a cell value.
                 if (property.Value is JArray) continue;
-                // The first occurrence wins, so a top-level Id is kept over any nested Id that
-                // comes later.
+                // A key already taken, at this level or an outer one, keeps its value.
                 if (!into.ContainsKey(property.Key))
                 {
                     // A JSON null is not a C# null, so it is written through ToString() as ""
@@ -95,6 +98,7 @@ namespace Simple.Workflow.Engine.Online
                     into[property.Key] = property.Value == null ? string.Empty : property.Value.ToString();
                 }
             }
+            foreach (var child in children) Flatten(child, into);
         }
 
         private static string Describe(string recordType, JObject response)

@@ -15,11 +15,13 @@ namespace Simple.Workflow.Engine.Qbxml
         {
             // A separate QBFC session, apart from the QBXMLRP2 connection in QbConnection.
             var session = new QBFC16Lib.QBSessionManagerClass();
+            bool sessionBegun = false;
             try
             {
                 session.OpenConnection2(@"whatever", AppName, ENConnectionType.ctLocalQBD);
                 // Same open-file, any-mode attach as QbConnection.Open.
                 session.BeginSession(string.Empty, ENOpenMode.omDontCare);
+                sessionBegun = true;
 
                 // Builds a US message set at version 3.0; the company query needs no later
                 // version.
@@ -36,10 +38,16 @@ namespace Simple.Workflow.Engine.Qbxml
             }
             finally
             {
-                // EndSession runs before CloseConnection; if EndSession throws, the connection is
-                // not closed.
-                session.EndSession();
-                session.CloseConnection();
+                // Only a session that began is ended, so a failed BeginSession's own error is the
+                // one reported; the connection is closed even when EndSession throws.
+                try
+                {
+                    if (sessionBegun) session.EndSession();
+                }
+                finally
+                {
+                    session.CloseConnection();
+                }
             }
         }
     }

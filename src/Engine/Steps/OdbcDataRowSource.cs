@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using System.Text.RegularExpressions;
 using Simple.ControlLibrary.DatabaseControl;
 using Simple.Workflow.Job;
 
@@ -18,6 +19,13 @@ namespace Simple.Workflow.Engine.Steps
         private const int AdoBoolean = 11;
 
         private const int ConnectTimeoutSeconds = 30;
+
+        /// <summary>
+        /// The table a custom select reads, as the select writes it: the name after its FROM,
+        /// quoted parts included.
+        /// </summary>
+        private static readonly Regex CustomSelectTable =
+            new Regex(@"\bFROM\s+((?:\[[^\]]*\]|""[^""]*""|`[^`]*`|[^\s,;()\[\]""`])+)", RegexOptions.IgnoreCase);
 
         private readonly DataFromOdbcSettings _settings;
         private readonly string _jobFilePath;
@@ -208,8 +216,8 @@ namespace Simple.Workflow.Engine.Steps
         {
             this.EnsureConnected();
 
-            // Always reads the whole named table, even when the step itself uses a custom select.
-            string sql = this._reader.BuildSelectAll(this._settings.SelectString)
+            // Always reads the whole table, the one a custom select names when the step uses one.
+            string sql = "SELECT * FROM " + this.TableSql()
                 + $" WHERE {this._reader.Quote(matchField)} = {{0}}";
 
             var rows = this._reader.ReadRows(sql, matchValue ?? string.Empty);
@@ -247,7 +255,7 @@ namespace Simple.Workflow.Engine.Steps
             var originalValues = this._typedRows[ordinal];
 
             var parameters = new List<object>();
-            var sql = new StringBuilder("UPDATE ").Append(this._reader.QuoteTable(this._settings.SelectString))
+            var sql = new StringBuilder("UPDATE ").Append(this.TableSql())
                 .Append(" SET ").Append(this._reader.Quote(this._progressField)).Append(" = {0}");
             // The flag column needs its new value in the column's own type, so the placeholder takes a
             // value rather than the text it arrived as - otherwise a boolean or number column would be
@@ -297,6 +305,14 @@ namespace Simple.Workflow.Engine.Steps
                 this._log($"Warning: marking a row processed in {this._settings.SelectString} matched no rows, so it will be processed again on the next run.");
             }
         }
+
+        /// <summary>
+        /// The table as SQL text: the one a custom select names, as written there, or else the
+        /// step's table name, quoted.
+        /// </summary>
+        private string TableSql() => this._settings.UseCustomSelect
+            ? CustomSelectTable.Match(this._settings.SelectString).Groups[1].Value
+            : this._reader.QuoteTable(this._settings.SelectString);
 
         /// <summary>
         /// Whether a column can be put back into a parameter as itself; binary columns are left out.

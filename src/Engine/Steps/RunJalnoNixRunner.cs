@@ -160,7 +160,10 @@ namespace Simple.Workflow.Engine.Steps
             SimpleProduct product, string configPath, string exePath, string extraArgs)
         {
             var arguments = new StringBuilder();
-            AppendFieldValues(settings, context, arguments);
+            if (product.SupportsIndexFieldValues)
+            {
+                AppendFieldValues(settings, context, arguments);
+            }
             if (!string.IsNullOrEmpty(extraArgs))
             {
                 arguments.Append(extraArgs).Append(' ');
@@ -217,7 +220,7 @@ namespace Simple.Workflow.Engine.Steps
                 arguments.Append(jobArgs).Append(' ');
             }
 
-            if (!settings.RunMinimized && !HasSwitch(extraArgs, 'w'))
+            if (product.SupportsRunMinimized && !settings.RunMinimized && !HasSwitch(extraArgs, 'w'))
             {
                 arguments.Append("/w").Append(' ');
                 context.Log($"This step asks for {product.DisplayName} to stay on screen while it processes (/w).");
