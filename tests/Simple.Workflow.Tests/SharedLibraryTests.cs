@@ -39,7 +39,11 @@ namespace Simple.Workflow.Tests
             Assert.DoesNotContain("pass", first);
             Assert.Equal("pass word", EncryptionUtility.DecryptString(ref first));
             Assert.Equal("token", ApiSecretProtection.Unprotect(ApiSecretProtection.Protect("token")));
-            Assert.ThrowsAny<CryptographicException>(() => ApiSecretProtection.Unprotect(second));
+            // Another key is refused, or on the rare padding that still passes, reads as something else.
+            string misread;
+            try { misread = ApiSecretProtection.Unprotect(second); }
+            catch (CryptographicException) { misread = null; }
+            Assert.NotEqual("pass word", misread);
         }
 
         [Fact]
