@@ -228,18 +228,20 @@ namespace Simple.Workflow.Menu
                 var moved = new WorkflowJobList { SourcePath = path };
                 foreach (var entry in Procedures)
                 {
-                    if (!entry.IsEmbedded)
+                    if (entry.IsEmbedded)
                     {
-                        if (DependsOnListFolder(entry.FileName)) entry.FileName = moved.StorablePath(ResolveEntryPath(entry));
-                        continue;
+                        // The rebased step data goes into the job's own steps, so a run or an
+                        // editor holding the job goes on saving into this list.
+                        WorkflowProcedure rebased = RebaseEmbeddedJob(entry.Job, fromFolder);
+                        for (int i = 0; i < rebased.Steps.Count; i++)
+                        {
+                            entry.Job.Steps[i].TypeDataXml = rebased.Steps[i].TypeDataXml;
+                            entry.Job.Steps[i].TypeData = rebased.Steps[i].TypeData;
+                        }
                     }
-                    // The rebased step data goes into the job's own steps, so a run or an editor
-                    // holding the job goes on saving into this list.
-                    WorkflowProcedure rebased = RebaseEmbeddedJob(entry.Job, fromFolder);
-                    for (int i = 0; i < rebased.Steps.Count; i++)
+                    else if (DependsOnListFolder(entry.FileName))
                     {
-                        entry.Job.Steps[i].TypeDataXml = rebased.Steps[i].TypeDataXml;
-                        entry.Job.Steps[i].TypeData = rebased.Steps[i].TypeData;
+                        entry.FileName = moved.StorablePath(ResolveEntryPath(entry));
                     }
                 }
             }
