@@ -29,18 +29,18 @@ namespace Simple.Workflow.Engine
                     // order.
                     string stored = Reg32.GetVBSetting(SettingName, Section, string.Empty);
                     if (string.IsNullOrWhiteSpace(stored))
-                        return DiagLevel.ReducedLogsAll;
+                        return Default;
 
                     DiagLevel level;
                     // IsDefined rejects numeric strings such as "99" that TryParse would accept.
                     if (Enum.TryParse(stored.Trim(), true, out level) && Enum.IsDefined(typeof(DiagLevel), level))
                         return level;
 
-                    return DiagLevel.ReducedLogsAll;
+                    return Default;
                 }
                 catch (Exception)
                 {
-                    return DiagLevel.ReducedLogsAll;
+                    return Default;
                 }
             }
         }

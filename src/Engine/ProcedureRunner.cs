@@ -46,26 +46,26 @@ namespace Simple.Workflow.Engine
                     // These steps report no exit code; failures surface only as exceptions, which
                     // end the run unhandled here.
                     RunProgramRunner.Run(step.TypeDataAs<RunProgramSettings>(), context);
-                    return 0;
+                    return JobOutcome.Completed;
 
                 case StepKind.RunJalnoNix:
                     return RunJalnoNixRunner.Run(step.TypeDataAs<RunJalnoNixSettings>(), context);
 
                 case StepKind.OpenFolderInView:
                     OpenFolderInViewRunner.Run(step.TypeDataAs<OpenFolderInViewSettings>(), context);
-                    return 0;
+                    return JobOutcome.Completed;
 
                 case StepKind.DataToOdbc:
                     DataToOdbcRunner.Run(step.TypeDataAs<DataToOdbcSettings>(), context);
-                    return 0;
+                    return JobOutcome.Completed;
 
                 case StepKind.MatchAndMerge:
                     MatchAndMergeRunner.Run(step.TypeDataAs<MatchAndMergeSettings>(), context);
-                    return 0;
+                    return JobOutcome.Completed;
 
                 case StepKind.AddRq:
                     AddRqRunner.Run(step, step.TypeDataAs<AddRqSettings>(), context);
-                    return 0;
+                    return JobOutcome.Completed;
 
                 case StepKind.DataFromIdx:
                 case StepKind.DataFromOdbc:
@@ -73,7 +73,7 @@ namespace Simple.Workflow.Engine
                 case StepKind.DataFromHost:
                     // Data sources do nothing here; they open when a later step asks RunContext
                     // for them.
-                    return 0;
+                    return JobOutcome.Completed;
 
                 default:
                     throw new InvalidOperationException(

@@ -58,7 +58,7 @@ namespace Simple.Workflow.Engine
             jobDescription: "coversheet jobs",
             indexFieldValues: true,
             configSwitch: false,
-            runSwitches: new[] { "/print", "/hide" },
+            runSwitches: new[] { PrintSwitch, HideSwitch },
             editSwitch: "");
 
         /// <summary>
@@ -72,7 +72,7 @@ namespace Simple.Workflow.Engine
             jobDescription: "send jobs",
             indexFieldValues: false,
             configSwitch: false,
-            runSwitches: new[] { "/run", "/hide" },
+            runSwitches: new[] { SendSwitch, HideSwitch },
             editSwitch: "");
 
         /// <summary>

@@ -29,7 +29,7 @@ namespace Simple.Workflow.UI
             SandboxCheck.IsChecked = _credentials.UseSandbox;
             // Shown read-only so people can copy it into their Intuit app, where it must match for
             // the browser sign-in to return here.
-            RedirectUriBox.Text = "http://localhost:8080/simpleqb/";
+            RedirectUriBox.Text = QboSignIn.RedirectUri;
 
             ShowStatus();
         }

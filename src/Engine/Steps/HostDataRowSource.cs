@@ -100,7 +100,7 @@ namespace Simple.Workflow.Engine.Steps
             }
             // The fixed document key column is the last fallback; null tells GetLineItems to
             // return nothing.
-            return HasColumn("JalnoNixDocumentKey") ? "JalnoNixDocumentKey" : null;
+            return HasColumn(HostDataTable.DocumentKeyColumn) ? HostDataTable.DocumentKeyColumn : null;
         }
 
         private bool HasColumn(string name)

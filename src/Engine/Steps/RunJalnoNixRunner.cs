@@ -115,7 +115,7 @@ namespace Simple.Workflow.Engine.Steps
             if (product.SupportsExitAfterBatch && settings.WaitForFinish
                 && context.HasMoreStepsAfterCurrent && !HasSwitch(extraArgs, 't'))
             {
-                arguments.Append("/t").Append(' ');
+                arguments.Append(SimpleProduct.ExitAfterBatchSwitch).Append(' ');
                 context.Log($"Later steps follow, so {product.DisplayName} is being told to exit when the batch finishes (/t).");
             }
 
@@ -123,7 +123,7 @@ namespace Simple.Workflow.Engine.Steps
             // arguments already name /w.
             if (product.SupportsRunMinimized && !settings.RunMinimized && !HasSwitch(extraArgs, 'w'))
             {
-                arguments.Append("/w").Append(' ');
+                arguments.Append(SimpleProduct.ShowWindowSwitch).Append(' ');
                 context.Log($"This step asks for {product.DisplayName} to stay on screen while it processes (/w).");
             }
 
@@ -195,7 +195,7 @@ namespace Simple.Workflow.Engine.Steps
             SimpleProduct product, string configPath, string exePath, string extraArgs, string jobArgs)
         {
             var handoff = JobHandoff.TryRunInExisting(
-                System.IO.Path.GetFileNameWithoutExtension(exePath),
+                Path.GetFileNameWithoutExtension(exePath),
                 configPath,
                 jobArgs,
                 context.Log);
@@ -207,7 +207,7 @@ namespace Simple.Workflow.Engine.Steps
                     context.Log($"Running {Path.GetFileName(configPath)} in the {product.DisplayName} window already open"
                         + (jobArgs.Length > 0 ? " with " + jobArgs : "") + ".");
                     // When the step does not wait, the job is handed over and no result is awaited.
-                    return settings.WaitForFinish ? handoff.WaitForResult() : -1;
+                    return settings.WaitForFinish ? handoff.WaitForResult() : ProcessLauncher.NotWaited;
                 }
             }
 
@@ -222,7 +222,7 @@ namespace Simple.Workflow.Engine.Steps
 
             if (product.SupportsRunMinimized && !settings.RunMinimized && !HasSwitch(extraArgs, 'w'))
             {
-                arguments.Append("/w").Append(' ');
+                arguments.Append(SimpleProduct.ShowWindowSwitch).Append(' ');
                 context.Log($"This step asks for {product.DisplayName} to stay on screen while it processes (/w).");
             }
 
@@ -233,17 +233,17 @@ namespace Simple.Workflow.Engine.Steps
             context.Log($"Running: \"{exePath}\" {argsString}");
 
             var process = ProcessLauncher.Launch(exePath, argsString,
-                new Dictionary<string, string> { ["JALNONIX_HANDOFF_TOKEN"] = handoffToken });
+                new Dictionary<string, string> { [JobHandoff.TokenVariable] = handoffToken });
             if (process == null)
             {
                 // A launch that yields no process returns -1 like an unwaited run.
-                return -1;
+                return ProcessLauncher.NotWaited;
             }
 
             if (!settings.WaitForFinish)
             {
                 process.Dispose();
-                return -1;
+                return ProcessLauncher.NotWaited;
             }
 
             // Linked to the copy that was just launched, so its result comes back through the handoff.
@@ -283,12 +283,12 @@ namespace Simple.Workflow.Engine.Steps
             var switches = new List<string>();
             if (settings.PrintCoversheets)
             {
-                switches.Add("/print");
+                switches.Add(SimpleProduct.PrintSwitch);
             }
 
             if (settings.HideCoversheetWindow)
             {
-                switches.Add("/hide");
+                switches.Add(SimpleProduct.HideSwitch);
             }
 
             return switches.ToArray();
@@ -342,7 +342,7 @@ namespace Simple.Workflow.Engine.Steps
         private static void AppendFieldValues(RunJalnoNixSettings settings, RunContext context, StringBuilder arguments)
         {
             // Fields 1 to 5 become /1 to /5; a field that resolves to blank is left out.
-            for (int i = 1; i <= 5; i++)
+            for (int i = 1; i <= RunJalnoNixSettings.FieldValueCount; i++)
             {
                 var value = PathTokens.Resolve(settings[i], context);
                 if (string.IsNullOrWhiteSpace(value))
@@ -374,7 +374,7 @@ namespace Simple.Workflow.Engine.Steps
                 askUser = () => UserPrompt.PickExistingFile(
                     JalnoNixProgram.NotFoundMessage,
                     Reg32.GetOEMName("JalnoNix"),
-                    "JalnoNix.exe");
+                    JalnoNixProgram.ExeName);
             }
 
             var found = JalnoNixProgram.Resolve(settings.ExePath, askUser);

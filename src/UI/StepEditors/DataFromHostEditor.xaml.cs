@@ -1,4 +1,5 @@
 using System.Windows.Controls;
+using Simple.Workflow.Engine;
 
 namespace Simple.Workflow.UI.StepEditors
 {
@@ -8,7 +9,7 @@ namespace Simple.Workflow.UI.StepEditors
         {
             InitializeComponent();
             // The two table names offered are fixed; nothing else can be picked from this list.
-            TableNameBox.ItemsSource = new[] {"Documents", "LineItems"};
+            TableNameBox.ItemsSource = new[] {HostDataTable.DocumentsTableName, HostDataTable.LineItemsTableName};
         }
     }
 }

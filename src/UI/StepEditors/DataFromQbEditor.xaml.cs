@@ -18,7 +18,7 @@ namespace Simple.Workflow.UI.StepEditors
     public partial class DataFromQbEditor : UserControl
     {
         // The most rows read for a preview.
-        const int PreviewRowLimit = 200;
+        const int PreviewRowLimit = DataPreviewWindow.MaxRows;
 
         public DataFromQbEditor()
         {
