@@ -265,9 +265,9 @@ namespace Simple.Workflow
                 if (Application.Current == null)
                 {
                     // The new Application sets itself as Application.Current in its constructor,
-                    // so the local is not needed afterwards. OnExplicitShutdown keeps it alive
-                    // when the library's windows close.
-                    var app = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
+                    // so nothing needs to hold it. OnExplicitShutdown keeps it alive when the
+                    // library's windows close.
+                    new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
                 }
 
                 var source = new Uri("/Simple.Workflow;component/UI/WorkflowStyles.xaml", UriKind.Relative);
@@ -466,7 +466,7 @@ namespace Simple.Workflow
             // over a bad path.
             if (string.IsNullOrWhiteSpace(jobPath)) throw new ArgumentException("A workflow job path is required.", nameof(jobPath));
             // Load errors are not caught here and reach the caller.
-            var file = Simple.Workflow.Job.WorkflowProcedureFile.Load(jobPath);
+            var file = WorkflowProcedureFile.Load(jobPath);
             var result = new ProcedureEditorWindow(new ProcedureViewModel(file, jobPath)) { Owner = owner }.ShowDialog();
             return result == true;
         }

@@ -43,7 +43,7 @@ namespace Simple.Workflow.Engine
         string GetCompanyName();
         QbAddOutcome AddRecord(
             string recordType,
-            System.Collections.Generic.List<XPathFieldMapping> mappings,
+            List<XPathFieldMapping> mappings,
             IReadOnlyDictionary<string, string> row,
             List<IReadOnlyDictionary<string, string>> lineItems);
         List<IReadOnlyDictionary<string, string>> Query(string recordType);

@@ -63,7 +63,7 @@ namespace Simple.Workflow.Engine
         /// Optional callback that persists the procedure. When it is not set,
         /// <see cref="SaveProcedure"/> writes the procedure to <see cref="JobFilePath"/>.
         /// </summary>
-        public System.Action<WorkflowProcedure> PersistProcedure { get; set; }
+        public Action<WorkflowProcedure> PersistProcedure { get; set; }
 
         public void SaveProcedure()
         {

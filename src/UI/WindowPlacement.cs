@@ -170,7 +170,7 @@ namespace Simple.Workflow.UI
             if (max > 0 && !double.IsInfinity(max))
                 width = Math.Min(width, max);
 
-            column.Width = new System.Windows.GridLength(width, System.Windows.GridUnitType.Pixel);
+            column.Width = new GridLength(width, GridUnitType.Pixel);
         }
 
         private static void SaveSplitter(string key, System.Windows.Controls.ColumnDefinition column)

@@ -77,8 +77,7 @@ namespace Simple.Workflow.Engine.Online
 
             // The cancellation token is not passed on, so a sign-in already under way cannot be
             // cancelled.
-            var accessToken = await provider.GetAccessTokenAsync().ConfigureAwait(false);
-            _accessToken = accessToken;
+            _accessToken = await provider.GetAccessTokenAsync().ConfigureAwait(false);
 
             // The token is saved as soon as it rotates. If it were not, the stored token might no
             // longer be accepted in the next process.

@@ -58,7 +58,7 @@ namespace Simple.Workflow.Engine.Qbxml
             };
         }
 
-        public System.Collections.Generic.List<IReadOnlyDictionary<string, string>> Query(string recordType)
+        public List<IReadOnlyDictionary<string, string>> Query(string recordType)
         {
             XmlDocument request = QbxmlRequestBuilder.BuildBlankRequest(recordType + "QueryRq");
             string payload = QbxmlProlog.AddProlog(Connection.SupportedVersion, request.OuterXml);
@@ -68,7 +68,7 @@ namespace Simple.Workflow.Engine.Qbxml
             var doc = new XmlDocument { XmlResolver = null };
             doc.LoadXml(Connection.ProcessRequest(payload));
 
-            var results = new System.Collections.Generic.List<IReadOnlyDictionary<string, string>>();
+            var results = new List<IReadOnlyDictionary<string, string>>();
             // A Ret element for the type anywhere in the reply is a record, e.g. "CustomerRet".
             XmlNodeList records = doc.SelectNodes("descendant::" + recordType + "Ret");
             if (records == null) return results;

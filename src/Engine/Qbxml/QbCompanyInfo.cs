@@ -14,7 +14,7 @@ namespace Simple.Workflow.Engine.Qbxml
         public static string GetCurrentCompanyName()
         {
             // A separate QBFC session, apart from the QBXMLRP2 connection in QbConnection.
-            var session = new QBFC16Lib.QBSessionManagerClass();
+            var session = new QBSessionManagerClass();
             bool sessionBegun = false;
             try
             {

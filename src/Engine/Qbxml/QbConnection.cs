@@ -17,7 +17,7 @@ namespace Simple.Workflow.Engine.Qbxml
         /// <summary>
         /// The processor is created along with the object, before the SDK check in Open runs.
         /// </summary>
-        private readonly RequestProcessor2 _requestProcessor = new QBXMLRP2Lib.RequestProcessor2Class();
+        private readonly RequestProcessor2 _requestProcessor = new RequestProcessor2Class();
         private string _ticket;
         private bool _disposed;
 

@@ -40,7 +40,7 @@ namespace Simple.Workflow.Engine.Qbxml
                     continue;
                 }
 
-                System.Xml.XmlNode node = doc.SelectSingleNode(resolved);
+                XmlNode node = doc.SelectSingleNode(resolved);
                 if (node == null)
                     throw new InvalidOperationException(
                         $"Mapping XPath \"{mapping.XPath}\" was not found in the request skeleton.");

@@ -32,7 +32,7 @@ namespace Simple.Workflow.Engine.Steps
             string filePath = ResolveFilePath();
             // A missing file, or a folder with no files, gives zero rows instead of an error.
             _lines = File.Exists(filePath)
-                ? File.ReadAllLines(filePath, System.Text.Encoding.Default)
+                ? File.ReadAllLines(filePath, Encoding.Default)
                 : Array.Empty<string>();
             _index = -1;
             _currentRow = null;
