@@ -115,7 +115,7 @@ namespace Simple.Workflow
         {
             // A blank or whitespace-only HostName falls back to AppBranding.Name, so messages
             // never quote an empty host.
-            get { lock (Lock) { string h = _options?.HostName; return string.IsNullOrWhiteSpace(h) ? AppBranding.Name : h; } }
+            get { lock (Lock) { string hostName = _options?.HostName; return string.IsNullOrWhiteSpace(hostName) ? AppBranding.Name : hostName; } }
         }
 
         /// <summary>Registers the host's license check, logger and activation dialog. Must be called before any workflow UI is used.</summary>

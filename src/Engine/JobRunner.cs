@@ -118,14 +118,14 @@ namespace Simple.Workflow.Engine
 
                     if (!string.IsNullOrEmpty(contextPath))
                     {
-                        var ctx = Simple.Workflow.Menu.QbContextTokens.Load(contextPath);
-                        foreach (var kvp in ctx.Values)
+                        var contextTokens = Simple.Workflow.Menu.QbContextTokens.Load(contextPath);
+                        foreach (var kvp in contextTokens.Values)
                         {
                             // The indexer assignment lets a later key overwrite an earlier one
                             // with the same name instead of throwing on duplicates.
                             context.QbContextTokens[kvp.Key] = kvp.Value;
                         }
-                        say(string.Format("Loaded {0} QuickBooks context token(s).", ctx.Values.Count));
+                        say(string.Format("Loaded {0} QuickBooks context token(s).", contextTokens.Values.Count));
                     }
 
                     // Named arguments from the calling application. Applied after the context

@@ -457,17 +457,17 @@ namespace Simple.Workflow.Job
 
             Type targetType = typeData.GetType();
             var serializer = Serializers.GetOrAdd(targetType, type => new XmlSerializer(type, new XmlRootAttribute("TypeData")));
-            var nsm = new XmlSerializerNamespaces();
+            var namespaces = new XmlSerializerNamespaces();
             // The empty prefix mapping stops xsi/xsd namespace declarations from being written
             // onto TypeData.
-            nsm.Add(string.Empty, string.Empty);
+            namespaces.Add(string.Empty, string.Empty);
 
             var doc = new XmlDocument();
             // Writing through the navigator builds the element directly in a DOM; disposing the
             // writer finishes the document.
             using (var writer = doc.CreateNavigator().AppendChild())
             {
-                serializer.Serialize(writer, typeData, nsm);
+                serializer.Serialize(writer, typeData, namespaces);
             }
 
             return doc.DocumentElement;

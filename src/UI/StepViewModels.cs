@@ -130,7 +130,7 @@ namespace Simple.Workflow.UI
             // an unknown step with no editor.
             switch (step.StepType)
             {
-                case StepKind.RunJalnoNix:      return new RunJalnoNixStepViewModel(step);
+                case StepKind.RunJalnoNix:         return new RunJalnoNixStepViewModel(step);
                 case StepKind.RunProgram:          return new RunProgramStepViewModel(step);
                 case StepKind.DataFromIdx:         return new DataFromIdxStepViewModel(step);
                 case StepKind.DataFromOdbc:        return new DataFromOdbcStepViewModel(step);
@@ -174,7 +174,7 @@ namespace Simple.Workflow.UI
         {
             switch (kind)
             {
-                case StepKind.RunJalnoNix:   return RunJobCaption();
+                case StepKind.RunJalnoNix:      return RunJobCaption();
                 case StepKind.RunProgram:       return "Run any Program";
                 case StepKind.DataFromIdx:      return "Data Source from Delimited Text File";
                 case StepKind.DataFromOdbc:     return "Data Source from a Database";

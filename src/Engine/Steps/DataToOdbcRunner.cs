@@ -26,7 +26,7 @@ namespace Simple.Workflow.Engine.Steps
             }
 
             // One list of values per source row, in the same column order as the mappings.
-            var params_ = new List<IList<string>>();
+            var valueRows = new List<IList<string>>();
             var processedRows = new List<IReadOnlyDictionary<string, string>>();
 
             while (source.MoveNext())
@@ -40,7 +40,7 @@ namespace Simple.Workflow.Engine.Steps
                     values.Add(source.CurrentRow.TryGetValue(fieldName, out var value) ? value : mapping.Field);
                 }
 
-                params_.Add(values);
+                valueRows.Add(values);
                 // CurrentRow is kept as the same instance, which MarkProcessed needs to find the
                 // row again.
                 processedRows.Add(source.CurrentRow);
@@ -55,12 +55,12 @@ namespace Simple.Workflow.Engine.Steps
             int importedCount;
             using (var writer = TableRowWriter.Open(connectionString, 30))
             {
-                importedCount = writer.InsertRows(settings.DestTable, columns, params_);
+                importedCount = writer.InsertRows(settings.DestTable, columns, valueRows);
             }
 
             // Source rows are marked processed only when every row was written, so a row that was
             // never imported is not lost from the next run.
-            if (importedCount == params_.Count)
+            if (importedCount == valueRows.Count)
             {
                 foreach (var row in processedRows)
                 {
@@ -78,12 +78,12 @@ namespace Simple.Workflow.Engine.Steps
             }
             else
             {
-                context.Log($"Warning: only {importedCount} of {params_.Count} row(s) had any mapped value and were " +
+                context.Log($"Warning: only {importedCount} of {valueRows.Count} row(s) had any mapped value and were " +
                             $"written, so no source rows have been marked processed - fix the field mappings and " +
                             $"re-run rather than losing the unwritten rows.");
             }
 
-            context.Log($"{importedCount} of {params_.Count} row(s) imported into {settings.DestTable}");
+            context.Log($"{importedCount} of {valueRows.Count} row(s) imported into {settings.DestTable}");
         }
     }
 }

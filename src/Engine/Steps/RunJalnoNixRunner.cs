@@ -270,7 +270,7 @@ namespace Simple.Workflow.Engine.Steps
         /// </summary>
         private static bool HasSwitch(string args, char letter) => HasSwitch(args, letter.ToString());
 
-        /// <summary>Which switches a product gets for this run - the step's own CoverSheetSettings checkboxes for CoverSheet.</summary>
+        /// <summary>Which switches a product gets for this run - the step's own coversheet checkboxes for the coversheet product.</summary>
         private static string[] RunSwitchesFor(SimpleProduct product, RunJalnoNixSettings settings)
         {
             // Products are compared by key, so any product other than the coversheet keeps its

@@ -34,10 +34,10 @@ namespace Simple.Workflow.UI.StepEditors
             if (vm == null) return;
 
             // Only steps of kind DataFromOdbc are offered as merge or match sources, by step name.
-            ProcedureViewModel p = ProcedureEditorWindow.CurrentProcedure;
-            if (p != null)
+            ProcedureViewModel procedure = ProcedureEditorWindow.CurrentProcedure;
+            if (procedure != null)
             {
-                string[] sources = p.Steps
+                string[] sources = procedure.Steps
                     .Where(s => s.Kind == StepKind.DataFromOdbc)
                     .Select(s => s.StepName)
                     .ToArray();
