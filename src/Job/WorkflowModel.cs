@@ -435,9 +435,7 @@ namespace Simple.Workflow.Job
                 return Activator.CreateInstance(targetType);
             }
 
-            // The explicit root makes the serializer accept the "<TypeData>" element instead of
-            // deriving the root name from the type's name ("RunJalnoNixSettings" etc.).
-            var serializer = Serializers.GetOrAdd(targetType, type => new XmlSerializer(type, new XmlRootAttribute("TypeData")));
+            var serializer = SerializerFor(targetType);
             using (var reader = new XmlNodeReader(element))
             {
                 return serializer.Deserialize(reader);
@@ -456,7 +454,7 @@ namespace Simple.Workflow.Job
             }
 
             Type targetType = typeData.GetType();
-            var serializer = Serializers.GetOrAdd(targetType, type => new XmlSerializer(type, new XmlRootAttribute("TypeData")));
+            var serializer = SerializerFor(targetType);
             var namespaces = new XmlSerializerNamespaces();
             // The empty prefix mapping stops xsi/xsd namespace declarations from being written
             // onto TypeData.
@@ -472,6 +470,13 @@ namespace Simple.Workflow.Job
 
             return doc.DocumentElement;
         }
+
+        /// <summary>
+        /// The explicit root makes the serializer accept the "&lt;TypeData&gt;" element instead of
+        /// deriving the root name from the type's name ("RunJalnoNixSettings" etc.).
+        /// </summary>
+        private static XmlSerializer SerializerFor(Type type) =>
+            Serializers.GetOrAdd(type, settingsType => new XmlSerializer(settingsType, new XmlRootAttribute("TypeData")));
 
         private static Type TypeFor(StepKind kind)
         {
